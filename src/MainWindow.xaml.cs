@@ -80,8 +80,8 @@ namespace RTC4ethConfig
         }
 
         /// <summary>
-        /// Only the low six bytes are printed, lowest byte first, in hex without zero padding, so a
-        /// byte of 0x05 shows as "5", not "05".
+        /// Only the low six bytes are printed, lowest byte first, each as two hex digits, so a
+        /// byte of 0x05 shows as "05".
         /// </summary>
         private string convert_mac_to_string(Int64 mac)
         {
@@ -91,7 +91,7 @@ namespace RTC4ethConfig
             mac_string = "";
             for (int i = 1; i <= 6; i++)
             {
-                mac_string += (tmp & 0xff).ToString("x");
+                mac_string += (tmp & 0xff).ToString("x2");
                 tmp >>= 8;
 
                 if (i < 6)
