@@ -44,6 +44,8 @@ namespace RTC4ethImport
                 static_ip = 0x170aa8c0, static_netmask = 0x00ffffff, static_gateway = 0x010aa8c0 },
         };
 
+        // what a card number that stands for no card reads as
+        private static readonly Card NoCard = new Card();
         private static List<Card> found = new List<Card>();
         private static Dictionary<UInt16, Card> assigned = new Dictionary<UInt16, Card>();
         private static Card selected;
@@ -126,38 +128,32 @@ namespace RTC4ethImport
 
         public static UInt32 get_ip_address(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return card == null ? 0 : card.ip;
+            return card_of(card_no).ip;
         }
 
         public static Int64 get_mac_address(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return card == null ? 0 : card.mac;
+            return card_of(card_no).mac;
         }
 
         public static UInt32 get_serial(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return card == null ? 0 : card.serial;
+            return card_of(card_no).serial;
         }
 
         public static UInt32 get_mcu_fw_version(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return card == null ? 0 : card.mcu_fw_version;
+            return card_of(card_no).mcu_fw_version;
         }
 
         public static UInt32 get_master_ip_address(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return card == null ? 0 : card.master_ip;
+            return card_of(card_no).master_ip;
         }
 
         public static UInt32 get_connection_status(UInt16 card_no)
         {
-            Card card = card_of(card_no);
-            return (UInt32)(card != null && card.connected ? 1 : 0);
+            return (UInt32)(card_of(card_no).connected ? 1 : 0);
         }
 
         /// <summary>
@@ -166,7 +162,7 @@ namespace RTC4ethImport
         public static UInt32 select_rtc(UInt16 card_no)
         {
             Card card = card_of(card_no);
-            if (card == null)
+            if (card == NoCard)
                 return NoSuchCard;
 
             UInt32 master_ip = card.found_by_ip;
@@ -182,7 +178,7 @@ namespace RTC4ethImport
         public static UInt32 release_rtc(UInt16 card_no)
         {
             Card card = card_of(card_no);
-            if (card == null)
+            if (card == NoCard)
                 return NoSuchCard;
 
             card.connected = false;
@@ -221,7 +217,7 @@ namespace RTC4ethImport
         private static Card card_of(UInt16 card_no)
         {
             Card card;
-            return assigned.TryGetValue(card_no, out card) ? card : null;
+            return assigned.TryGetValue(card_no, out card) ? card : NoCard;
         }
 
         /// <summary>
