@@ -122,12 +122,10 @@ namespace RTC4ethConfig
 
         private void updateConfigureForm()
         {
-            if (cmboxInfoOfCard.Items.Count < 1) return;
-
-            UInt16 CardNo = UInt16.Parse(cmboxInfoOfCard.SelectedItem.ToString(), System.Globalization.NumberStyles.Integer);
             // The static IP controls and the Release button are enabled only while the selected
-            // card reports connection status 1.
-            btnSetStaticIp.IsEnabled = btnReleaseRtc.IsEnabled = RTC4ethWrap.get_connection_status(CardNo) == 1;
+            // card reports connection status 1, and are locked when no card is listed.
+            btnSetStaticIp.IsEnabled = btnReleaseRtc.IsEnabled = cmboxInfoOfCard.Items.Count > 0 &&
+                RTC4ethWrap.get_connection_status(UInt16.Parse(cmboxInfoOfCard.SelectedItem.ToString(), System.Globalization.NumberStyles.Integer)) == 1;
             btnGetStaticIp.IsEnabled = btnSetStaticIp.IsEnabled;
             tboxStaticGw.IsEnabled = btnSetStaticIp.IsEnabled;
             tboxStaticNm.IsEnabled = btnSetStaticIp.IsEnabled;
@@ -165,8 +163,9 @@ namespace RTC4ethConfig
           cmboxNicIps.Items.Add("custom subnet");
           tboxCustomSubnet.IsEnabled = false;
           // Prefills the custom box with the selected entry's "ip / netmask" text, which is the
-          // format SearchRtc splits on '/'.
-          tboxCustomSubnet.Text = cmboxNicIps.SelectedValue.ToString();
+          // format SearchRtc splits on '/'. With no NIC entry nothing is selected, and the box is
+          // left empty.
+          tboxCustomSubnet.Text = System.Convert.ToString(cmboxNicIps.SelectedValue);
         }
 
         private void btnRefreshNicIp_Click(object sender, RoutedEventArgs e)
@@ -229,6 +228,8 @@ namespace RTC4ethConfig
             // Check if ip address and netmask is valid
             if (ip == 0 || ip == 0xffffffff || mask == 0 || mask == 0xffffffff)
             {
+                // The timer would keep ticking while the modal box is open.
+                tmrSearch.Stop();
                 MessageBox.Show("Invalid IP address / netmask entered.\r\n", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return 1;
             }
@@ -242,8 +243,8 @@ namespace RTC4ethConfig
             RTC4ethWrap.rtc_search_cards(out count, ip, mask);
 
             // Items.Clear below sets SelectedIndex to -1 and fires SelectionChanged. That leads to
-            // ShowInfo(0), which does nothing, and to updateGui, which returns early on an empty
-            // list.
+            // ShowInfo(0), which does nothing, and to updateGui, which locks Release and the static
+            // IP controls on an empty list.
             ClearInfo();
 
             int LastSelectedIndex = cmboxInfoOfCard.SelectedIndex;
@@ -305,8 +306,8 @@ namespace RTC4ethConfig
             // This uses the list as it stood before this tick's search.
             btnSelectRtc.IsEnabled = (cmboxInfoOfCard.Items.Count > 0);
 
-            // A return of 1 means an invalid IP or netmask. Unchecking stops the repeats and
-            // unlocks the inputs through the Unchecked handler.
+            // A return of 1 means an invalid IP or netmask; SearchRtc has stopped the repeats.
+            // Unchecking unlocks the inputs through the Unchecked handler.
             if (SearchRtc() != 0)
                 chkboxContinousSearch.IsChecked = false;
             
@@ -326,8 +327,9 @@ namespace RTC4ethConfig
 
         private void chkboxContinousSearch_Unchecked(object sender, RoutedEventArgs e)
         {
-            cmboxNicIps.IsEnabled = true;
-            btnRefreshNicIps.IsEnabled = true;
+            // The all-subnets search keeps the subnet list locked.
+            cmboxNicIps.IsEnabled = (chkboxSearchAllSubnets.IsChecked != true);
+            btnRefreshNicIps.IsEnabled = cmboxNicIps.IsEnabled;
             // Re-enables the custom box only when the custom entry, always the last item, is
             // selected.
             if (cmboxNicIps.SelectedIndex == cmboxNicIps.Items.Count - 1)
