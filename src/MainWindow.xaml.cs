@@ -23,10 +23,10 @@ namespace RTC4ethConfig
 
             // setup window title and labels
             Title = string.Format("SOLSALIX RTC4eth Configuration Tool {0:d}.{1:d}.{2:d}.{3:d}",
-                0x02,
-                0x01,
-                0x00,
-                0x00);
+                (Version >> 24) & 0xff,
+                (Version >> 16) & 0xff,
+                (Version >>  8) & 0xff,
+                (Version >>  0) & 0xff);
             lblRtcIp.Content = "n/a";
             lblRtcSerial.Content = "n/a";
             lblRtcMac.Content = "n/a";
