@@ -230,7 +230,7 @@ namespace RTC4ethConfig
             {
                 // The timer would keep ticking while the modal box is open.
                 tmrSearch.Stop();
-                MessageBox.Show("Invalid IP address / netmask entered.\r\n", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid IP address / netmask entered.\r\n", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 1;
             }
 
@@ -398,7 +398,7 @@ namespace RTC4ethConfig
             UInt16 CardNo = UInt16.Parse(cmboxInfoOfCard.SelectedItem.ToString(), System.Globalization.NumberStyles.Integer);
             if (CardNo == 0)
             {
-                MessageBox.Show("Invalid card selection.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid card selection.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
@@ -418,7 +418,7 @@ namespace RTC4ethConfig
             }
             else
             {
-                MessageBox.Show(string.Format("Failed to select RTC4eth.\r\nError code = 0x{0:x4} ", result), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(string.Format("Failed to select RTC4eth.\r\nError code = 0x{0:x4} ", result), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             
@@ -445,7 +445,7 @@ namespace RTC4ethConfig
             }
             else
             {
-                MessageBox.Show(string.Format("Failed to read out static ip settings.\r\nError code = 0x{0:x4} ", result), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(string.Format("Failed to read out static ip settings.\r\nError code = 0x{0:x4} ", result), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
         }
@@ -464,19 +464,19 @@ namespace RTC4ethConfig
             UInt32 new_ip = RTC4ethWrap.convert_string_to_ip(tboxStaticIp.Text);
             if (new_ip == 0xffffffff)
             {
-                MessageBox.Show("Invalid IP address entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid IP address entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 1;
             }
             UInt32 new_netmask = RTC4ethWrap.convert_string_to_ip(tboxStaticNm.Text);
             if (new_netmask == 0xffffffff)
             {
-                MessageBox.Show("Invalid netmask entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid netmask entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 2;
             }
             UInt32 new_gateway = RTC4ethWrap.convert_string_to_ip(tboxStaticGw.Text);
             if (new_gateway == 0xffffffff)
             {
-                MessageBox.Show("Invalid gateway address entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid gateway address entered.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 2;
             }
 
@@ -487,12 +487,12 @@ namespace RTC4ethConfig
             if (result == 0)
             {
                 MessageBox.Show(string.Format("Static IP settings stored successfully.\r\nReboot RTC4eth to assign new IP address.", result), 
-                    "Notice", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    "Notice", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             else
             {
                 MessageBox.Show(string.Format("Failed to set static IP settings.\r\nError code = 0x{0:x4} ", result), 
-                    "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                    "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             // The return value is 0 whether or not the store succeeded. Non-zero means an input
@@ -538,7 +538,7 @@ namespace RTC4ethConfig
             UInt16 CardNo = UInt16.Parse(cmboxInfoOfCard.SelectedItem.ToString(), System.Globalization.NumberStyles.Integer);
             if (CardNo == 0)
             {
-                MessageBox.Show("Invalid card selection.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Invalid card selection.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
