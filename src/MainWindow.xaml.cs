@@ -520,12 +520,10 @@ namespace RTC4ethConfig
 
         private void cmboxNicIps_TextInput(object sender, TextCompositionEventArgs e)
         {
-            string s = e.ToString();
         }
 
         private void cmboxNicIps_KeyDown(object sender, KeyEventArgs e)
         {
-            string s = e.Key.ToString();
         }
 
         private void cmboxNicIps_ManipulationStarted(object sender, ManipulationStartedEventArgs e)
